@@ -56,7 +56,7 @@ public static class AccessPolicy
             // This tells the cap apart from plain use. With base 60, bonus 45 and cap 90, the 105
             // exceeds 90, so the denial names the cap.
             var exceededCap = todaySchedule.BaseMinutes + input.BonusAvailableMinutes > todaySchedule.DailyCapMinutes;
-            return Deny(exceededCap ? DenyReason.DailyCapReached : DenyReason.QuotaExhausted);
+            return Deny(exceededCap ? DenyReason.CapReached : DenyReason.LimitReached);
         }
 
         // Without an active window, only the remaining quota bounds the session.

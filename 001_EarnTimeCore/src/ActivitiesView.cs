@@ -1,5 +1,11 @@
 namespace EarnTime.Core;
 
+/// <summary>How the panel shows a time request's answer.</summary>
+public enum ReplyKind { Waiting, Granted, TaskOffered, Declined, Closed }
+
+/// <summary>How the strip shows a quest.</summary>
+public enum QuestState { Open, Done, Revoked, Locked }
+
 /// <summary>
 /// One line of the child's reply panel. <see cref="Note"/> is a parent-authored sentence and is shown trimmed, or null when blank.
 /// </summary>

@@ -54,12 +54,12 @@ public sealed class AgentService
     public AgentStatus CurrentStatus(DateTimeOffset now) => new(
         Locked: _locked,
         Reason: _lastState.Reason.ToString(),
-        ReasonMessage: _locked ? DescribeReason(_lastState.Reason) : string.Empty,
-        RemainingMinutes: Math.Max(0, _lastState.MinutesRemaining),
+        Message: _locked ? DescribeReason(_lastState.Reason) : string.Empty,
+        MinutesRemaining: Math.Max(0, _lastState.MinutesRemaining),
         Windows: _loop.CurrentGrant?.Windows ?? Array.Empty<string>(),
-        OnGrant: !_lastState.RunningOnStaleGrant,
-        CanRequestTime: _lastState.Reason is DenyReason.OutsideWindow or DenyReason.LimitReached or DenyReason.CapReached,
-        ServerTime: now.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"));
+        Fresh: !_lastState.RunningOnStaleGrant,
+        CanRequest: _lastState.Reason is DenyReason.OutsideWindow or DenyReason.LimitReached or DenyReason.CapReached,
+        UpdatedAt: now.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"));
 
     /// <summary>Beat C — ask the server for time. Throttled, and a refusal does not burn the
     /// window: only a report that actually left this machine starts the clock.</summary>
@@ -74,7 +74,7 @@ public sealed class AgentService
 
         // A refused or failed request clears the throttle so the child can retry at once; only a
         // created or already-pending request keeps the two-minute wait.
-        if (outcome is not (TimeRequestOutcome.Created or TimeRequestOutcome.AlreadyPending))
+        if (outcome is not (TimeRequestOutcome.Sent or TimeRequestOutcome.AlreadyPending))
             _requests.Reset();
 
         return outcome;

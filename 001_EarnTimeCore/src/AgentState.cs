@@ -18,6 +18,7 @@ public sealed record AgentState
     [JsonPropertyName("deviceId")] public string? DeviceId { get; init; }
     [JsonPropertyName("deviceToken")] public string? DeviceToken { get; init; }
     [JsonPropertyName("deviceSecret")] public string? DeviceSecret { get; init; }
+    [JsonPropertyName("childName")] public string? ChildName { get; init; }
 
     /// <summary>The last grant the server handed out, as its signed token. Re-verified on every read.</summary>
     [JsonPropertyName("grant")] public string? GrantToken { get; init; }

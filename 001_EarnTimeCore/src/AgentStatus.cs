@@ -16,7 +16,10 @@ public sealed record AgentStatus(
     [property: JsonPropertyName("windows")] string[] Windows,
     [property: JsonPropertyName("fresh")] bool Fresh,
     [property: JsonPropertyName("canRequest")] bool CanRequest,
-    [property: JsonPropertyName("updatedAt")] string UpdatedAt)
+    [property: JsonPropertyName("updatedAt")] string UpdatedAt,
+    [property: JsonPropertyName("secondsRemaining")] int? SecondsRemaining = null,
+    [property: JsonPropertyName("freeSecondsRemaining")] int? FreeSecondsRemaining = null,
+    [property: JsonPropertyName("earnedSecondsRemaining")] int? EarnedSecondsRemaining = null)
 {
     public static readonly AgentStatus Unknown = new(
         Locked: false,
@@ -37,6 +40,9 @@ public sealed record AgentStatus(
         && Fresh == other.Fresh
         && CanRequest == other.CanRequest
         && UpdatedAt == other.UpdatedAt
+        && SecondsRemaining == other.SecondsRemaining
+        && FreeSecondsRemaining == other.FreeSecondsRemaining
+        && EarnedSecondsRemaining == other.EarnedSecondsRemaining
         && Windows.AsSpan().SequenceEqual(other.Windows);
 
     public override int GetHashCode()
@@ -49,6 +55,9 @@ public sealed record AgentStatus(
         hash.Add(Fresh);
         hash.Add(CanRequest);
         hash.Add(UpdatedAt);
+        hash.Add(SecondsRemaining);
+        hash.Add(FreeSecondsRemaining);
+        hash.Add(EarnedSecondsRemaining);
         foreach (var window in Windows) hash.Add(window);
         return hash.ToHashCode();
     }

@@ -3,6 +3,9 @@ using System.Text;
 
 namespace EarnTime.Core;
 
+/// <summary>The outcome of checking a typed PIN against the roster.</summary>
+public enum SwitchPinResult { Accepted, WrongPin, Malformed, PhoneOnly }
+
 /// <summary>
 /// The switching device's half of the per-child PIN check: the roster holds salt +
 /// SHA-256(salt ∥ pin); the device recomputes that same formula over the typed pin and

@@ -47,7 +47,7 @@ public sealed class EnforcementEngine
         var remaining = grant.AllowedMinutes - usage.ActiveMinutes;
         if (remaining <= 0)
         {
-            var reason = grant.AllowedMinutes >= grant.CapMinutes ? DenyReason.DailyCapReached : DenyReason.LimitReached;
+            var reason = grant.AllowedMinutes >= grant.CapMinutes ? DenyReason.CapReached : DenyReason.LimitReached;
             return new EnforcementState(EnforcementAction.Lock, reason, 0, null, expired);
         }
 

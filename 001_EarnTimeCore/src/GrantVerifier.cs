@@ -19,7 +19,8 @@ public sealed record GrantPayload(
     [property: JsonPropertyName("tz")] string Timezone,
     [property: JsonPropertyName("iat")] long IssuedAt,
     [property: JsonPropertyName("exp")] long ExpiresAt,
-    [property: JsonPropertyName("jti")] string TokenId);
+    [property: JsonPropertyName("jti")] string TokenId,
+    [property: JsonPropertyName("cid")] string? ChildId = null);
 
 public sealed record GrantResult(GrantPayload? Payload, GrantRejection Rejection)
 {

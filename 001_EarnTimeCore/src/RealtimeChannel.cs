@@ -104,6 +104,8 @@ public sealed class RealtimeChannel(
         _onConnectionChanged(true);
 
         byte[] buffer = new byte[8192];
+        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+        Decoder decoder = Encoding.UTF8.GetDecoder();
         StringBuilder frame = new();
         while (socket.State == WebSocketState.Open && !cancellationToken.IsCancellationRequested)
         {
@@ -116,9 +118,9 @@ public sealed class RealtimeChannel(
                 return;
             }
 
-            // A UTF-8 character split across two receives decodes wrongly here, since each chunk
-            // is decoded on its own.
-            frame.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            // One decoder carries a UTF-8 character split across two receives over to the next
+            // chunk; the end of a message flushes it.
+            frame.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
             if (!result.EndOfMessage)
             {
                 continue;

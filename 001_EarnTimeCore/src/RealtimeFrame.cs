@@ -2,6 +2,9 @@ using System.Text.Json;
 
 namespace EarnTime.Core;
 
+/// <summary>What a frame from the manager asks the agent to do.</summary>
+public enum RealtimeSignal { None, Revoked, Commands }
+
 /// <summary>
 /// Reads one text frame from the manager without believing any of what it says about itself.
 /// </summary>
@@ -18,12 +21,12 @@ public static class RealtimeFrame
         {
             using JsonDocument document = JsonDocument.Parse(json);
             // A "type" that is present but not a string makes GetString throw
-            // InvalidOperationException, which the JsonException catch does not handle.
+            // InvalidOperationException; like a frame that does not parse, it changes nothing.
             type = document.RootElement.TryGetProperty("type", out JsonElement typeElement)
                 ? typeElement.GetString()
                 : null;
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException)
         {
             return RealtimeSignal.None;
         }

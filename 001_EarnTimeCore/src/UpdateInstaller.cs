@@ -4,6 +4,12 @@ using System.Text.Json.Serialization;
 
 namespace EarnTime.Core;
 
+/// <summary>How an attempt to install an update ended.</summary>
+public enum UpdateOutcome { Started, DownloadFailed, WrongFile, InstallFailed }
+
+/// <summary>Why an update offer was refused.</summary>
+public enum UpdateRejection { None }
+
 /// <summary>
 /// What the manager has to tell a device about the version it should be running.
 /// </summary>

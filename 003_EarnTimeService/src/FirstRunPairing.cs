@@ -153,9 +153,9 @@ public sealed class FirstRunPairing
 
             switch (result.Value.Result)
             {
-                // A Paired answer without credentials matches no case before default and is
+                // A Claimed answer without credentials matches no case before default and is
                 // treated as Pending.
-                case PairingPollResult.Paired when result.Value.Credentials is not null:
+                case PairingPollResult.Claimed when result.Value.Credentials is not null:
                     // Completed only once the credentials are stored; if they cannot be, start over
                     // with a new request rather than report a pairing that was never saved.
                     if (_store.TrySave(result.Value.Credentials))

@@ -5,9 +5,10 @@ namespace EarnTime.Service;
 public interface IPairingClient
 {
     /// <summary>
-    /// The verifier hash is sent at start; the plain verifier is only given when polling.
+    /// The verifier hash is sent at start; the plain verifier is only given when polling. Null when
+    /// the backend refuses.
     /// </summary>
-    Task<PairingSession> StartAsync(string deviceName, string verifierHash, CancellationToken cancellationToken);
+    Task<PairingSession?> StartAsync(string deviceName, string verifierHash, CancellationToken cancellationToken);
 
     /// <summary>
     /// Asks the backend about a pairing, and returns credentials when permission has been granted.
