@@ -96,7 +96,7 @@ public sealed class AgentRunner
     {
         var state = _store.Load();
         var clock = new MonotonicClock();
-        var usage = new UsageTracker(() => clock.Elapsed, () => _session.IdleTime, DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        var usage = new UsageTracker(() => clock.Elapsed, () => _session.IdleTime, LocalDate(TimeZoneInfo.Local.Id));
         _api = new AgentApiClient(_newHttp(), _apiUrl, state.DeviceToken!);
         _loop = new AgentLoop(_api, _store, usage, clock, _grantPublicKey, state.DeviceId!, Version);
         _loop.RestoreFromDisk(DateTimeOffset.UtcNow);

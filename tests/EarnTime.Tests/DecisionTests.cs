@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Text.Json;
 
 namespace EarnTime.Tests;
@@ -20,7 +21,7 @@ public class GrantVerifierTests
     {
         var token = Grants.Sign(Grants.Payload());
         var parts = token.Split('.');
-        var forged = $"{parts[0]}.{Grants.Encode(JsonSerializer.SerializeToUtf8Bytes(Grants.Payload(min: 600)))}.{parts[2]}";
+        var forged = $"{parts[0]}.{Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(Grants.Payload(min: 600)))}.{parts[2]}";
         var expired = GrantVerifier.Verify(Grants.Sign(Grants.Payload(expires: Now)), Grants.PublicKey, "dev-1", Now);
 
         Assert.Equal(GrantRejection.BadSignature, GrantVerifier.Verify(forged, Grants.PublicKey, "dev-1", Now).Rejection);

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -19,11 +20,9 @@ internal static class Grants
 
     public static string Sign(GrantPayload payload)
     {
-        var input = Encode("""{"alg":"EdDSA"}"""u8.ToArray()) + "." + Encode(JsonSerializer.SerializeToUtf8Bytes(payload));
-        return input + "." + Encode(SignatureAlgorithm.Ed25519.Sign(Signer, Encoding.UTF8.GetBytes(input)));
+        var input = Base64Url.EncodeToString("""{"alg":"EdDSA"}"""u8) + "." + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(payload));
+        return input + "." + Base64Url.EncodeToString(SignatureAlgorithm.Ed25519.Sign(Signer, Encoding.UTF8.GetBytes(input)));
     }
-
-    public static string Encode(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }
 
 /// <summary>The control API as an HttpMessageHandler: each test says how it answers.</summary>
