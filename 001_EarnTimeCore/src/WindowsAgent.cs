@@ -42,19 +42,22 @@ public sealed class WindowsSessionMonitor : ISessionMonitor
     private static extern uint WTSGetActiveConsoleSessionId();
 
     private const int WtsUserName = 5; // WTS_INFO_CLASS.WTSUserName
+    private const int WtsSessionInfoEx = 25; // WTS_INFO_CLASS.WTSSessionInfoEx
+    private const int WtsSessionStateLock = 0; // WTS_SESSIONSTATE_LOCK
 
     public bool IsScreenLocked
     {
         get
         {
-            // No active console session, or no user name on it, counts as locked.
+            // No active console session, no user name on it, or a locked workstation counts as locked.
             uint session = WTSGetActiveConsoleSessionId();
             // uint.MaxValue means no session is attached to the console.
             if (session == uint.MaxValue) return true;
 
             string? user = QuerySessionString(session, WtsUserName);
-            // A failed query also returns null here and so counts as locked.
-            return string.IsNullOrEmpty(user);
+            // A failed query also returns null here and so counts as locked. The user name stays
+            // on a locked workstation, so its session flags tell the lock apart.
+            return string.IsNullOrEmpty(user) || QuerySessionFlags(session) == WtsSessionStateLock;
         }
     }
 
@@ -98,6 +101,26 @@ public sealed class WindowsSessionMonitor : ISessionMonitor
         {
             // The buffer comes from WTSQuerySessionInformation and must be freed even if the
             // string conversion throws.
+            WTSFreeMemory(buffer);
+        }
+    }
+
+    /// <summary>The session's lock flags, or null when the query fails.</summary>
+    private static int? QuerySessionFlags(uint sessionId)
+    {
+        if (!WTSQuerySessionInformation(
+                IntPtr.Zero, sessionId, WtsSessionInfoEx, out IntPtr buffer, out _))
+        {
+            return null;
+        }
+        try
+        {
+            // WTSINFOEXW holds Level, then the 8-aligned WTSINFOEX_LEVEL1_W, whose SessionId and
+            // SessionState come before SessionFlags: 16 bytes in.
+            return Marshal.ReadInt32(buffer, 16);
+        }
+        finally
+        {
             WTSFreeMemory(buffer);
         }
     }
