@@ -93,11 +93,11 @@ public sealed class AgentApiClient
     }
 
     /// <summary>
-    /// Offline, revoked, failed and empty replies all become an empty list, so callers cannot tell
-    /// them apart.
+    /// Offline, revoked and failed replies become null, so callers can tell them from an answer
+    /// with no commands.
     /// </summary>
-    public async Task<IReadOnlyList<DeviceCommand>> GetCommandsAsync(CancellationToken cancellationToken = default) =>
-        await GetAsync<List<DeviceCommand>>("agent/commands", cancellationToken) ?? new List<DeviceCommand>();
+    public async Task<IReadOnlyList<DeviceCommand>?> GetCommandsAsync(CancellationToken cancellationToken = default) =>
+        await GetAsync<List<DeviceCommand>>("agent/commands", cancellationToken);
 
     /// <summary>Reports usage sessions; an empty batch succeeds without a request.</summary>
     public async Task<bool> ReportUsageAsync(IReadOnlyList<PendingUsage> sessions, CancellationToken cancellationToken = default)

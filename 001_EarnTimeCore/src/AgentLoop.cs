@@ -202,7 +202,11 @@ public sealed class AgentLoop
         // Polled on every tick rather than on the grant interval, so a parent's command takes
         // effect within one tick.
         var commands = await _api.GetCommandsAsync(cancellationToken);
+        if (commands is null)
+            return;
 
+        // An answer with no commands still counts as reaching the server.
+        _serverAnsweredThisTick = true;
         foreach (var command in commands)
         {
             switch (command.Type)
