@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -59,7 +60,7 @@ public sealed class AgentService
         Windows: _loop.CurrentGrant?.Windows ?? Array.Empty<string>(),
         Fresh: !_lastState.RunningOnStaleGrant,
         CanRequest: _lastState.Reason is DenyReason.OutsideWindow or DenyReason.LimitReached or DenyReason.CapReached,
-        UpdatedAt: now.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"));
+        UpdatedAt: now.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
 
     /// <summary>Beat C — ask the server for time. Throttled, and a refusal does not burn the
     /// window: only a report that actually left this machine starts the clock.</summary>

@@ -4,6 +4,7 @@
 // parent. It signs grants with a test key whose private half stays in this folder's
 // appsettings.json; the agent's settings ship the public half.
 using System.Buffers.Text;
+using System.Globalization;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -333,7 +334,7 @@ DeviceCommand Queue(Device device, string type)
 }
 
 static string LocalDate(Device device, DateTimeOffset now) =>
-    TimeZoneInfo.ConvertTimeBySystemTimeZoneId(now, device.Policy.Timezone).ToString("yyyy-MM-dd");
+    TimeZoneInfo.ConvertTimeBySystemTimeZoneId(now, device.Policy.Timezone).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
 static string NewSecret() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
 
