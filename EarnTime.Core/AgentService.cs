@@ -62,7 +62,7 @@ public sealed class AgentService
         CanRequest: _lastState.Reason is DenyReason.OutsideWindow or DenyReason.LimitReached or DenyReason.CapReached,
         UpdatedAt: now.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
 
-    /// <summary>Beat C — ask the server for time. Throttled, and a refusal does not burn the
+    /// <summary>Ask the server for time. Throttled, and a refusal does not burn the
     /// window: only a report that actually left this machine starts the clock.</summary>
     public async Task<TimeRequestOutcome> RequestTimeAsync(
         int minutes, DateTimeOffset now, CancellationToken cancellationToken = default)
@@ -124,7 +124,7 @@ public sealed class AgentService
         if (outcome.ClockSkewSeconds is { } skew)
             _log.Warn("System clock moved", new { SkewSeconds = skew });
 
-        // Beat B — a server answer may mean respawn under the same device id.
+        // A server answer may mean a respawn under the same device id.
         if (outcome.ServerReachable && _panic.IsActive(now))
         {
             // Any server answer this tick counts, even one whose grant then failed verification.
