@@ -74,7 +74,7 @@ public static class DayWindows
     /// </summary>
     public static int AxisStartHour(IReadOnlyList<Span> spans, int nowMinute)
     {
-        const int EarliestUsableMinute = 6 * 60;
+        const int EarliestUsableMinute = DefaultAxisStartHour * 60;
 
         if (nowMinute >= EarliestUsableMinute &&
             !spans.Any(span => span.StartMinute < EarliestUsableMinute))
