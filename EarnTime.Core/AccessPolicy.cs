@@ -73,7 +73,7 @@ public static class AccessPolicy
 
     /// <summary>A block only counts while its optional expiry, when present, is still in the future.</summary>
     private static bool IsBlocked(PermissionState permission, DateTimeOffset now) =>
-        permission.Blocked && (permission.Until is not null ? permission.Until > now : true);
+        permission.Blocked && (permission.Until is null || permission.Until > now);
 
     /// <summary>Flatten today's windows plus the late part of an overnight window from yesterday.</summary>
     private static List<ResolvedWindow> ResolveWindows(IReadOnlyDictionary<int, DaySchedule> schedule, int today)

@@ -128,7 +128,7 @@ public static class QrPairing
             return modules[r][c];
         }
 
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         var total = size + quietZone * 2;
         for (var row = 0; row < total; row += 2)
         {
